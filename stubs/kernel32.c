@@ -3,11 +3,15 @@
  * ProcessIdentity make, for runs on Linux under Mono (loaded with LD_PRELOAD, see stubs/env).
  * A console is a Linux session (getsid); Ctrl+Break is SIGINT; image paths come from /proc/PID/exe.
  */
+#define _GNU_SOURCE
 #include <dirent.h>
+#include <dlfcn.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <sys/time.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef int (*handler_t)(unsigned int);
@@ -101,10 +105,15 @@ int SetConsoleCtrlHandler(handler_t handler, int add)
     return 0;
 }
 
-/* Group 0 is every process on the console: the others get SIGINT, the caller runs its handlers. */
+/*
+ * Group 0 is every process on the console: the others get SIGINT, the caller runs its handlers.
+ * Mono's Process.WaitForExit can't wait for a process that the caller didn't start (it answers at
+ * once), so the event is delivered when the signalled processes are gone, or after 4 s.
+ */
 int GenerateConsoleCtrlEvent(unsigned int type, unsigned int group)
 {
     unsigned int ids[1024];
+    char path[64];
     pid_t self = getpid();
     if (group != 0 || current_console() <= 0) return 0;
     unsigned int total = GetConsoleProcessList(ids, 1024);
@@ -112,5 +121,63 @@ int GenerateConsoleCtrlEvent(unsigned int type, unsigned int group)
         if ((pid_t)ids[i] != self) kill((pid_t)ids[i], SIGINT);
     for (int i = handler_count - 1; i >= 0; i--)
         if (handlers[i](type)) break;
+    for (int waited = 0; waited < 4000; waited += 10)
+    {
+        unsigned int left = 0;
+        for (unsigned int i = 0; i < total && i < 1024; i++)
+        {
+            snprintf(path, sizeof path, "/proc/%u", ids[i]);
+            if ((pid_t)ids[i] != self && access(path, F_OK) == 0) left++;
+        }
+        if (left == 0) break;
+        usleep(10000);
+    }
     return 1;
+}
+
+/*
+ * Windows keeps a process's start time fixed (GetProcessTimes), and CoreShutdown compares it
+ * between two processes. Mono works it out once a process as gettimeofday() less
+ * CLOCK_MONOTONIC_COARSE in whole milliseconds plus the jiffies in /proc/PID/stat, which differs from
+ * one process to the next. Here the wall clock is read in whole milliseconds, and a coarse reading
+ * that follows it on the same thread is that time less the boot time in /proc/stat, so every
+ * process sees the same start time.
+ */
+static __thread struct timeval last_wall;
+static __thread int wall_pending;
+
+int gettimeofday(struct timeval *tv, void *tz)
+{
+    static int (*real)(struct timeval *, void *);
+    if (real == NULL) real = (int (*)(struct timeval *, void *))dlsym(RTLD_NEXT, "gettimeofday");
+    int result = real(tv, tz);
+    if (result == 0 && tv != NULL)
+    {
+        tv->tv_usec -= tv->tv_usec % 1000;
+        last_wall = *tv;
+        wall_pending = 1;
+    }
+    return result;
+}
+
+int clock_gettime(clockid_t clock, struct timespec *ts)
+{
+    static int (*real)(clockid_t, struct timespec *);
+    static long long boot;
+    if (real == NULL) real = (int (*)(clockid_t, struct timespec *))dlsym(RTLD_NEXT, "clock_gettime");
+    int pending = wall_pending;
+    wall_pending = 0;
+    if (clock != CLOCK_MONOTONIC_COARSE || !pending) return real(clock, ts);
+    if (boot == 0)
+    {
+        char line[256];
+        FILE *stat = fopen("/proc/stat", "r");
+        while (stat != NULL && fgets(line, sizeof line, stat) != NULL)
+            if (sscanf(line, "btime %lld", &boot) == 1) break;
+        if (stat != NULL) fclose(stat);
+        if (boot == 0) return real(clock, ts);
+    }
+    ts->tv_sec = last_wall.tv_sec - boot;
+    ts->tv_nsec = last_wall.tv_usec * 1000L;
+    return 0;
 }
