@@ -4,12 +4,14 @@
  * A console is a Linux session (getsid); Ctrl+Break is SIGINT; image paths come from /proc/PID/exe.
  */
 #define _GNU_SOURCE
+#include <ctype.h>
 #include <dirent.h>
 #include <dlfcn.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include <sys/time.h>
 #include <time.h>
 #include <unistd.h>
@@ -137,26 +139,37 @@ int GenerateConsoleCtrlEvent(unsigned int type, unsigned int group)
 
 /*
  * Windows keeps a process's start time fixed (GetProcessTimes), and CoreShutdown compares it
- * between two processes. Mono works it out once a process as gettimeofday() less
- * CLOCK_MONOTONIC_COARSE in whole milliseconds plus the jiffies in /proc/PID/stat, which differs from
- * one process to the next. Here the wall clock is read in whole milliseconds, and a coarse reading
- * that follows it on the same thread is that time less the boot time in /proc/stat, so every
- * process sees the same start time.
+ * between two processes. Mono works out another process's start time, once a process, right after
+ * reading /proc/PID/stat: gettimeofday() less CLOCK_MONOTONIC_COARSE in whole milliseconds, plus
+ * the jiffies from that file, which differs from one process to the next. On that path alone the
+ * wall clock is read in whole milliseconds and the coarse reading that follows is that time less
+ * the boot time in /proc/stat, so every process sees the same start time.
  */
 static __thread struct timeval last_wall;
-static __thread int wall_pending;
+static __thread int stat_read, wall_pending;
+
+FILE *fopen(const char *path, const char *mode)
+{
+    static FILE *(*real)(const char *, const char *);
+    size_t length = strlen(path);
+    if (real == NULL) real = (FILE *(*)(const char *, const char *))dlsym(RTLD_NEXT, "fopen");
+    stat_read = strncmp(path, "/proc/", 6) == 0 && isdigit((unsigned char)path[6]) &&
+        length > 11 && strcmp(path + length - 5, "/stat") == 0;
+    return real(path, mode);
+}
 
 int gettimeofday(struct timeval *tv, void *tz)
 {
     static int (*real)(struct timeval *, void *);
     if (real == NULL) real = (int (*)(struct timeval *, void *))dlsym(RTLD_NEXT, "gettimeofday");
     int result = real(tv, tz);
-    if (result == 0 && tv != NULL)
+    if (result == 0 && tv != NULL && stat_read)
     {
         tv->tv_usec -= tv->tv_usec % 1000;
         last_wall = *tv;
         wall_pending = 1;
     }
+    stat_read = 0;
     return result;
 }
 

@@ -104,3 +104,59 @@ public class StandInTests
         }
     }
 }
+
+public class ErrorReportingTests
+{
+    static string[] Delivered()
+    {
+        string store = Environment.GetEnvironmentVariable("COLLECTOR_EVENTS");
+        return File.Exists(store) ? File.ReadAllLines(store) : new string[0];
+    }
+
+    static string[] WaitForDelivery(int before)
+    {
+        for (int waited = 0; waited < 6000 && Delivered().Length == before; waited += 100) Thread.Sleep(100);
+        return Delivered().Skip(before).ToArray();
+    }
+
+    static void Flush()
+    {
+        typeof(ErrorReporting).GetMethod("Flush", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+    }
+
+    [Fact]
+    public void CapturedEventsReachTheCollectorWhileEnabled()
+    {
+        string preference = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "reporting");
+        ErrorReporting.Initialize(preference);
+        Assert.True(ErrorReporting.Enabled);
+        int before = Delivered().Length;
+        ErrorReporting.Capture("core_exit", "launch_core", 700000, 2, true, false, 28, 0xC0000490L);
+        ErrorReporting.Capture("tun_timeout", "connect");
+        string[] sent = WaitForDelivery(before);
+        Assert.Single(sent);
+        Assert.Contains("\"category\": \"core_exit\"", sent[0]);
+        Assert.Contains("\"stage\": \"launch_core\"", sent[0]);
+        Assert.Contains("\"elapsedMs\": 600000", sent[0]);
+        Assert.Contains("\"pnpStatus\": 3221226640", sent[0]);
+        Assert.DoesNotContain("queuedAt", sent[0]);
+        Flush();
+        Assert.Equal(before + 1, Delivered().Length);
+
+        Thread.Sleep(3100);
+        ErrorReporting.SetEnabled(false);
+        Assert.Equal("off", File.ReadAllText(preference));
+        Assert.False(ErrorReporting.Enabled);
+        ErrorReporting.Capture("tun_timeout", "connect");
+        Flush();
+        Assert.Equal(before + 1, Delivered().Length);
+        ErrorReporting.SetEnabled(true);
+        Assert.Equal("on", File.ReadAllText(preference));
+        File.WriteAllText(preference, " off\n");
+        ErrorReporting.Initialize(preference);
+        Assert.False(ErrorReporting.Enabled);
+        ErrorReporting.Capture("tun_timeout", "connect");
+        Flush();
+        Assert.Equal(before + 1, Delivered().Length);
+    }
+}
