@@ -55,8 +55,10 @@ public class ClientTests
         Assert.Equal(0, evt["attempt"]);
         Assert.Equal(255, evt["pnpCode"]);
         Assert.Equal(4294967295L, evt["pnpStatus"]);
-        Assert.Equal("unknown", ErrorReporting.Create("core_exit", "nowhere", -5, 99, false, false, -9, -9)["stage"]);
-        Assert.Equal(10, ErrorReporting.Create("core_exit", "nowhere", -5, 99, false, false, -9, -9)["attempt"]);
+        evt = ErrorReporting.Create("core_exit", "nowhere", -5, 99, false, false, -9, -9);
+        Assert.Equal("unknown", evt["stage"]);
+        Assert.Equal(10, evt["attempt"]);
+        Assert.Equal(0L, evt["elapsedMs"]);
     }
 
     [Fact]
@@ -114,13 +116,12 @@ public class ClientTests
     }
 
     [Fact]
-    public void WaitReleasedWaitsForAKnownAbsentAdapterAndReportsTheLastState()
+    public void WaitReleasedWaitsThroughUnknownStatesAndReportsTheLastOne()
     {
         int reads = 0;
         TunStartPolicy.WaitReleased(() => ++reads < 3 ? Device(false, false, 0) : Device(true, false, 0), () => { }, 5000);
         Assert.Equal(3, reads);
-        var error = Assert.Throws<Exception>(() => TunStartPolicy.WaitReleased(() => Device(true, true, 28), () => { }, 200));
-        Assert.Contains(Device(true, true, 28).Summary, error.Message);
-        Assert.Contains("problem=28", error.Message);
+        var error = Assert.Throws<Exception>(() => TunStartPolicy.WaitReleased(() => Device(false, false, 0), () => { }, 200));
+        Assert.Contains("known=False present=False problem=0 status=0xC0000490", error.Message);
     }
 }

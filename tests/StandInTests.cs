@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 // The jobs that run through the stand-ins in stubs/: run with stubs/env sourced, as the README says.
@@ -45,14 +44,12 @@ public class StandInTests
     {
         string node = Node("AtlasIP-Tun");
         File.Delete(node);
-        Task appear = Task.Run(() => { Thread.Sleep(400); File.WriteAllText(node, "0"); });
+        new Thread(() => { Thread.Sleep(400); File.WriteAllText(node, "0"); }).Start();
         Assert.True(TunStartPolicy.WaitReady(() => true, () => true, () => NativeTunDevice.Read("AtlasIP-Tun"), () => { }, 5000));
-        appear.Wait();
         var error = Assert.Throws<Exception>(() => TunStartPolicy.WaitReleased(() => NativeTunDevice.Read("AtlasIP-Tun"), () => { }, 300));
         Assert.Contains("known=True present=True problem=0", error.Message);
-        Task remove = Task.Run(() => { Thread.Sleep(400); File.Delete(node); });
+        new Thread(() => { Thread.Sleep(400); File.Delete(node); }).Start();
         TunStartPolicy.WaitReleased(() => NativeTunDevice.Read("AtlasIP-Tun"), () => { }, 5000);
-        remove.Wait();
         Assert.False(File.Exists(node));
     }
 
