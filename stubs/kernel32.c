@@ -115,7 +115,6 @@ int SetConsoleCtrlHandler(handler_t handler, int add)
 int GenerateConsoleCtrlEvent(unsigned int type, unsigned int group)
 {
     unsigned int ids[1024];
-    char path[64];
     pid_t self = getpid();
     if (group != 0 || current_console() <= 0) return 0;
     unsigned int total = GetConsoleProcessList(ids, 1024);
@@ -127,10 +126,7 @@ int GenerateConsoleCtrlEvent(unsigned int type, unsigned int group)
     {
         unsigned int left = 0;
         for (unsigned int i = 0; i < total && i < 1024; i++)
-        {
-            snprintf(path, sizeof path, "/proc/%u", ids[i]);
-            if ((pid_t)ids[i] != self && access(path, F_OK) == 0) left++;
-        }
+            if ((pid_t)ids[i] != self && OpenProcess(0, 0, (int)ids[i]) != NULL) left++;
         if (left == 0) break;
         usleep(10000);
     }
