@@ -53,7 +53,7 @@ internal static class Uninstall
     /// Enumerates every service and disposes each controller, so an unknown name gives false
     /// instead of throwing.
     /// </summary>
-    static bool Exists(string name) { return ServiceController.GetServices().Any(s => { using (s) return s.ServiceName == name; }); }
+    static bool Exists(string name) { return ServiceController.GetServices().Count(s => { using (s) return s.ServiceName == name; }) > 0; }
     /// <summary>
     /// WaitForStatus throws once 30 s pass without reaching Stopped, and that aborts the uninstall
     /// before any deletion.
