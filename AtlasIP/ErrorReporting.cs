@@ -75,7 +75,7 @@ public static class ErrorReporting
             { "elapsedMs", Math.Max(0L, Math.Min(600000L, elapsed)) },
             { "attempt", Math.Max(0, Math.Min(10, attempt)) }, { "coreAlive", core }, { "adapterAlive", adapter },
             { "pnpCode", Math.Max(-1, Math.Min(255, pnpCode)) },
-            { "pnpStatus", Math.Max(-1L, Math.Min(4294967295L, pnpStatus)) } };
+            { "pnpStatus", Math.Max(-1L, Math.Min(uint.MaxValue, pnpStatus)) } };
     }
     public static string Classify(string text, string stage)
     {
@@ -126,9 +126,8 @@ public static class ErrorReporting
             lock (gate)
             {
                 if (!enabled || DateTime.UtcNow < nextSend) return;
-                // 864000000000 ticks of 100 ns is 24 hours, so events queued a day or more ago are
-                // discarded.
-                while (queue.Count > 0 && DateTime.UtcNow.Ticks - (long)queue.Peek()["queuedAt"] >= 864000000000L)
+                // Events queued a day or more ago are discarded.
+                while (queue.Count > 0 && DateTime.UtcNow.Ticks - (long)queue.Peek()["queuedAt"] >= TimeSpan.TicksPerDay)
                     queue.Dequeue();
                 if (queue.Count == 0) return;
                 row = new Dictionary<string, object>(queue.Peek());
